@@ -2,6 +2,8 @@ using Soneta.Business;
 using Soneta.Business.App;
 using Soneta.Business.Db;
 
+[assembly: Service(typeof(IPracaNaWieluBazachService), typeof(Soneta.PracaNaWieluBazach.PracaNaWieluBazachService))]
+
 namespace Soneta.PracaNaWieluBazach
 {
     public class PracaNaWieluBazachService : IPracaNaWieluBazachService

@@ -14,6 +14,9 @@ using Soneta.Tools;
 using Soneta.Types;
 using Db = Soneta.Business.Db;
 
+[assembly: Worker(typeof(IxmeRa.DodajOperatoraTable), typeof(Operators))]
+[assembly: Worker(typeof(IxmeRa.DodajOperatoraTable), typeof(Db.DBItems))]
+
 namespace IxmeRa;
 
 public class DodajOperatoraWorker

@@ -14,6 +14,8 @@ using Soneta.Ksiega;
 using Soneta.Kasa;
 using Soneta.Business.Db;
 
+[assembly: Worker(typeof(IxmeRa.ImportujZbiorczoParametryKonfiguracyjneWorker), typeof(DBItems))]
+
 namespace IxmeRa
 {
     /// <summary>

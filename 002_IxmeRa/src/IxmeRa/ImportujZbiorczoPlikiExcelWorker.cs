@@ -15,6 +15,8 @@ using Soneta.Business.Db;
 using System.IO;
 using System.Text.RegularExpressions;
 
+[assembly: Worker(typeof(IxmeRa.ImportujZbiorczoPlikiExcelWorker), typeof(DBItems))]
+
 
 namespace IxmeRa
 {

@@ -8,6 +8,8 @@ using Soneta.Core;
 using Soneta.Business.UI;
 using System.IO;
 
+[assembly: Worker(typeof(IxmeRa.ImportujZbiorczoXmlEdiWorker), typeof(DBItems))]
+
 namespace IxmeRa
 {
     /// <summary>

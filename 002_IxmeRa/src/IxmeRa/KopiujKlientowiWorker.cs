@@ -14,6 +14,8 @@ using Soneta.Kasa;
 using Soneta.Tools;
 using Soneta.Types;
 
+[assembly: Worker(typeof(IxmeRa.KopiujKlientowiWorker), typeof(DokHandlowe))]
+
 namespace IxmeRa
 {
     public class KopiujKlientowiWorker

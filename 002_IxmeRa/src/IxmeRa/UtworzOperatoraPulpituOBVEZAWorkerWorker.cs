@@ -6,6 +6,8 @@ using Soneta.Business.Db;
 using Soneta.CRM;
 using Soneta.Web.Business.Workers.CRM;
 
+[assembly: Worker(typeof(IxmeRa.UtworzOperatoraPulpituOBVEZAWorkerWorker), typeof(KontaktyOsoby))]
+
 namespace IxmeRa
 {
     public class UtworzOperatoraPulpituOBVEZAWorkerWorker : BaseWorker

@@ -15,6 +15,8 @@ using Soneta.Core;
 using Soneta.Web.Business.Workers.CRM;
 using Soneta.Tools;
 
+[assembly: Worker(typeof(IxmeRa.WyslijMailOperatoraPulpituOBVEZAWorker), typeof(KontaktyOsoby))]
+
 namespace IxmeRa
 {
     /// <summary>

@@ -8,6 +8,8 @@ using Soneta.Ksiega;
 using System;
 using System.Net.Mail;
 
+[assembly: Worker(typeof(KonwersjaRaportow.ExportujRaporty), typeof(DBItems))]
+
 namespace KonwersjaRaportow{
     /// <summary>
     /// Worker behind the master-database action that exports report layouts from the selected

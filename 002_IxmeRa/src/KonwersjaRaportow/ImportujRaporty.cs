@@ -8,6 +8,8 @@ using Soneta.Ksiega;
 using System;
 using System.Net.Mail;
 
+[assembly: Worker(typeof(KonwersjaRaportow.ImportujRaporty), typeof(DBItems))]
+
 namespace KonwersjaRaportow{
     /// <summary>
     /// Worker behind the master-database action that imports report layouts into the selected
