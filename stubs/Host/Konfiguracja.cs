@@ -112,8 +112,8 @@ namespace Soneta.CRM
 
     public partial class Kontrahent
     {
-        public List<KontaktOsobaKontrahenta> OsobyKontaktoweList { get; } = new();
-        public SubTable<KontaktOsobaKontrahenta> OsobyKontaktowe => new(OsobyKontaktoweList);
+        public SubTable<KontaktOsobaKontrahenta> OsobyKontaktowe => new(Session.Database.Rows.OfType<KontaktOsoba>()
+            .Where(k => k.Kontrahent == this).Select(k => new KontaktOsobaKontrahenta { OsobaKontaktowa = k }));
     }
 
     public class KontaktOsobaKontrahenta
