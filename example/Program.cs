@@ -46,7 +46,9 @@ foreach (var arg in args.Skip(1))
     var targets = worker.GetType().GetProperties().Select(p => p.GetValue(worker)).OfType<ContextBase>();
     foreach (var target in targets)
         if (target.GetType().GetProperty(name) is { CanWrite: true } p)
-            p.SetValue(target, p.PropertyType.IsEnum ? Enum.Parse(p.PropertyType, value) : Convert.ChangeType(value, p.PropertyType));
+            p.SetValue(target, p.PropertyType.IsEnum ? Enum.Parse(p.PropertyType, value)
+                : typeof(Row).IsAssignableFrom(p.PropertyType) ? context.Session.Database.Rows.First(r => p.PropertyType.IsInstanceOfType(r) && r.ToString() == value)
+                : Convert.ChangeType(value, p.PropertyType));
 }
 try
 {

@@ -57,7 +57,13 @@ namespace Soneta.Ksiega
         public class OkresyKey : Table<OkresObrachunkowy>
         {
             public OkresyKey(Session s) : base(s) { }
-            public OkresObrachunkowy GetPrev() => null;
+
+            /// <summary>The latest period ending before the current one (the one holding today) or before today.</summary>
+            public OkresObrachunkowy GetPrev()
+            {
+                var od = this.FirstOrDefault(o => o.Od <= DateTime.Today && DateTime.Today <= o.Do)?.Od ?? DateTime.Today;
+                return this.Where(o => o.Do < od).OrderBy(o => o.Do).LastOrDefault();
+            }
         }
     }
 

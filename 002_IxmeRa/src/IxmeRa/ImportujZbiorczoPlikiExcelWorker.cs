@@ -104,8 +104,7 @@ namespace IxmeRa
                 }
             }
             
-            // Errors collected here are never returned as a message.
-            return null;
+            return PrepareMessage();
         }
 
         /// <summary>
