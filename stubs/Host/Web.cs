@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Mail;
 using System.Net.Mime;
+using System.Security.Cryptography;
 using Soneta.Business;
 using Soneta.Business.App;
 using Soneta.CRM;
@@ -25,6 +26,11 @@ namespace Soneta.CRM
         public string Nazwa => (Imie + " " + Nazwisko).Trim();
         public string EMAIL { get; set; }
         public Kontrahent Kontrahent { get; set; }
+        public bool AccountExists { get; set; }
+        public string AccountName { get; set; }
+        public bool LicencjaKBN { get; set; }
+        public Operator OperatorEnova { get; set; }
+        public WebUser WebUser { get; internal set; }
         public override string ToString() => Nazwa;
     }
 }
@@ -79,23 +85,33 @@ namespace Soneta.Web.Business.Db
 
 namespace Soneta.Web.Business.Workers.CRM
 {
+    /// <summary>The contact person's web account, kept on the contact's row.</summary>
     public class KontaktWebUserInfoWorker
     {
         public KontaktOsoba KontaktOsoba { get; set; }
-        public bool AccountExists { get; set; }
-        public string AccountName { get; set; }
-        public bool LicencjaKBN { get; set; }
-        public Operator OperatorEnova { get; set; }
-        public WebUser WebUser => null;
-        public bool IsReadOnlyAccountExists() => false;
-        public bool IsReadOnlyLicencjaKBN() => false;
+        public bool AccountExists { get => KontaktOsoba.AccountExists; set => KontaktOsoba.AccountExists = value; }
+        public string AccountName { get => KontaktOsoba.AccountName; set => KontaktOsoba.AccountName = value; }
+        public bool LicencjaKBN { get => KontaktOsoba.LicencjaKBN; set => KontaktOsoba.LicencjaKBN = value; }
+        public Operator OperatorEnova { get => KontaktOsoba.OperatorEnova; set => KontaktOsoba.OperatorEnova = value; }
+        public WebUser WebUser => KontaktOsoba.WebUser;
+        public bool IsReadOnlyAccountExists() => string.IsNullOrWhiteSpace(KontaktOsoba.EMAIL) || KontaktOsoba.Kontrahent == null;
+        public bool IsReadOnlyLicencjaKBN() => !AccountExists;
     }
 
     public class KontaktWebUserDataWorker
     {
         public KontaktOsoba KontaktOsoba { get; set; }
         public Session Session { get; set; }
-        public void AddSlaveWebUser() { }
+
+        /// <summary>Adds the contact's web user: the account name (the e-mail by default) and a generated first password.</summary>
+        public void AddSlaveWebUser()
+        {
+            var ko = KontaktOsoba;
+            if (ko.WebUser != null) throw new RowException(ko, "Osoba kontaktowa ma już użytkownika pulpitu " + ko.WebUser.Name + ".");
+            if (string.IsNullOrEmpty(ko.AccountName)) ko.AccountName = ko.EMAIL.Trim();
+            ko.WebUser = Session.AddRow(new WebUser { Name = ko.AccountName, Host = ko,
+                FirstPassword = RandomNumberGenerator.GetString("abcdefghijkmnpqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789", 10) });
+        }
     }
 }
 
@@ -104,13 +120,13 @@ namespace Soneta.Core
     public class EnovaMail
     {
         public const string MimePng = "image/png";
-        readonly MailMessage message = new() { From = new MailAddress("enova@localhost") };
+        readonly MailMessage message = new() { From = new MailAddress("enova@localhost"), BodyTransferEncoding = TransferEncoding.EightBit };
         AsyncCompletedEventHandler completed;
 
         public EnovaMail(Session session) { Session = session; }
         public Session Session { get; }
 
-        public static bool TestMail(string address) => MailAddress.TryCreate(address, out _);
+        public static bool TestMail(string address) => MailAddress.TryCreate(address, out var a) && a.Address == address;
         public void IsHtmlMail(bool html) => message.IsBodyHtml = html;
         public void AddTo(string address) => message.To.Add(address);
         public void AddBody(string body) => message.Body = body;
@@ -125,6 +141,21 @@ namespace Soneta.Core
             return a;
         }
 
-        public void SendMailAsync() { }
+        /// <summary>Sends at once to the SMTP server (host[:port]) of the session's database, then calls the handler.</summary>
+        public void SendMailAsync()
+        {
+            Exception error = null;
+            try
+            {
+                var server = Session.GetBusiness().Config.Mail.SMTPServer.Split(':');
+                using var client = new SmtpClient(server[0], server.Length > 1 ? int.Parse(server[1]) : 25);
+                client.Send(message);
+            }
+            catch (Exception e)
+            {
+                error = e;
+            }
+            completed?.Invoke(this, new AsyncCompletedEventArgs(error, false, message));
+        }
     }
 }
