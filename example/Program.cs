@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using Soneta.Business;
 using Soneta.Business.App;
@@ -61,16 +62,22 @@ foreach (var db in Database.All.Values.OrderBy(d => d.Name))
     Console.WriteLine("Baza " + db.Name + ":");
     foreach (var row in db.Rows.ToList())
         Console.WriteLine("  " + Describe(row));
+    foreach (var config in db.Configs.OrderBy(c => c.GetType().Name))
+        Console.WriteLine("  " + config.GetType().Name + ": " + string.Join(", ", Values(config, "")));
 }
 return 0;
 
 // One line a row: its type and its plain properties.
 static string Describe(Row row)
 {
-    var values = row.GetType().GetProperties()
-        .Where(p => p.GetIndexParameters().Length == 0 && p.Name is not ("Session" or "Database" or "IsAdded" or "IsDeleted" or "Features"))
-        .Where(p => p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string) || p.PropertyType == typeof(decimal) || p.PropertyType == typeof(DateTime) || typeof(Row).IsAssignableFrom(p.PropertyType))
-        .Select(p => p.Name + "=" + p.GetValue(row))
+    var values = Values(row, "")
         .Concat(row.Features.Definitions.Select(f => f + "=" + row.Features[f]));
     return row.GetType().Name + ": " + string.Join(", ", values);
 }
+
+// Plain properties; a nested object of the host (not a row) by its own plain properties.
+static IEnumerable<string> Values(object o, string path) => o.GetType().GetProperties()
+    .Where(p => p.GetIndexParameters().Length == 0 && p.Name is not ("Session" or "Database" or "IsAdded" or "IsDeleted" or "Features"))
+    .SelectMany(p => p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string) || p.PropertyType == typeof(decimal) || p.PropertyType == typeof(DateTime) || typeof(Row).IsAssignableFrom(p.PropertyType)
+        ? new[] { path + p.Name + "=" + p.GetValue(o) }
+        : p.PropertyType.IsClass && p.PropertyType.Namespace?.StartsWith("Soneta") == true && p.GetValue(o) is { } v ? Values(v, path + p.Name + ".") : []);

@@ -29,6 +29,7 @@ namespace Soneta.Business.App
 
         /// <summary>The database's configuration object of the given type.</summary>
         public T Config<T>() where T : new() => (T)configs.GetOrAdd(typeof(T), _ => new T());
+        public IEnumerable<object> Configs => configs.Values;
 
         /// <summary>The feature definitions of a table (named after its row type).</summary>
         public HashSet<string> FeatureDefinitions(string table)

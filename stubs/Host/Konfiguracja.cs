@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Soneta.Business;
+using Soneta.Business.UI;
+using Soneta.Core;
 using Soneta.CRM;
 
 namespace Soneta.EwidencjaVat
@@ -67,7 +69,23 @@ namespace Soneta.Ksiega
         public DateTime Od { get; set; }
         public DateTime Do { get; set; }
         public TypOkresuObrachunkowego Typ { get; set; }
-        public static OkresObrachunkowy Nowy(Session session) => new OkresObrachunkowy();
+
+        /// <summary>A period of the KPiR type after the database's last one (or from this year's or quarter's start).</summary>
+        public static OkresObrachunkowy Nowy(Session session)
+        {
+            var ksiega = session.GetKsiega();
+            var typ = ksiega.Config.KPiR.Typ;
+            var rok = typ == TypOkresuObrachunkowego.KsiegowyRok;
+            var dzis = DateTime.Today;
+            var od = ksiega.OkresyObrach.Select(o => o.Do.AddDays(1))
+                .DefaultIfEmpty(new DateTime(dzis.Year, rok ? 1 : (dzis.Month - 1) / 3 * 3 + 1, 1)).Max();
+            return new OkresObrachunkowy
+            {
+                Typ = typ, Od = od, Do = od.AddMonths(rok ? 12 : 3).AddDays(-1),
+                Symbol = rok ? od.Year.ToString() : od.Year + "/K" + (od.Month + 2) / 3
+            };
+        }
+
         public override string ToString() => Symbol;
     }
 
@@ -128,7 +146,9 @@ namespace Soneta.Kadry
 
     public class Wlasciciel : Row
     {
-        public WlascicielHistoria Last { get; } = new();
+        /// <summary>The owner's current data, made when the row is added.</summary>
+        public WlascicielHistoria Last { get; private set; }
+        protected internal override void OnAdded() => Last = new();
         public NumerRachunkuUSInfo NumerRachunkuUS { get; } = new();
         public class NumerRachunkuUSInfo { public string Numer { get; set; } }
     }
@@ -152,9 +172,33 @@ namespace Soneta.EI
     /// <summary>Stands in for the national business registry lookup.</summary>
     public class DaneZGusConfigSlaveDBWorker
     {
+        /// <summary>The registry's data: NIP to company name and address.</summary>
+        public static readonly Dictionary<string, (string Nazwa, string Adres)> Rejestr = new();
+
         public DaneZGusConfigSlaveDBWorker(Params pars) { Pars = pars; }
         public Params Pars { get; }
-        public object DaneZGus() => null;
+
+        /// <summary>Writes the registry's name and address into the company stamp; a message for a wrong or unknown NIP.</summary>
+        public object DaneZGus()
+        {
+            var nip = (Pars.Nip ?? "").Replace("-", "");
+            if (!PoprawnyNip(nip))
+                return new MessageBoxInformation("Nieprawidłowy numer NIP: " + Pars.Nip);
+            if (!Rejestr.TryGetValue(nip, out var dane))
+                return new MessageBoxInformation("Nie znaleziono w rejestrze podmiotu o numerze NIP " + nip);
+            var pieczatka = Pars.Session.GetCore().Config.Firma.Pieczątka;
+            pieczatka.Nazwa = dane.Nazwa;
+            pieczatka.Adres = dane.Adres;
+            return null;
+        }
+
+        static bool PoprawnyNip(string nip)
+        {
+            if (nip.Length != 10 || !nip.All(char.IsAsciiDigit)) return false;
+            var wagi = new[] { 6, 5, 7, 2, 3, 4, 5, 6, 7 };
+            var suma = wagi.Select((w, i) => w * (nip[i] - '0')).Sum() % 11;
+            return suma == nip[9] - '0';
+        }
 
         public class Params : ContextBase
         {
