@@ -62,6 +62,13 @@ namespace Soneta.Core
         public Row Dokument { get; set; }
         public NagEwidencjiVAT NagEwidencjiVAT => new(this);
         public SubTable<Platnosc> Platnosci => new(Session.Database.Rows.OfType<Platnosc>().Where(p => p.Ewidencja == this));
+
+        /// <summary>Deletes the record with its payments and VAT elements.</summary>
+        public override void Delete()
+        {
+            foreach (var r in Platnosci.Cast<Row>().Concat(NagEwidencjiVAT.Elementy)) r.Delete();
+            base.Delete();
+        }
         public override string ToString() => NumerDokumentu;
     }
 }
@@ -69,7 +76,11 @@ namespace Soneta.Core
 namespace Soneta.EwidencjaVat
 {
     public class SprzedazEwidencja : Soneta.Core.DokEwidencji { }
-    public class ZakupEwidencja : Soneta.Core.DokEwidencji { }
+    public class ZakupEwidencja : Soneta.Core.DokEwidencji
+    {
+        /// <summary>A new purchase record comes with one default payment.</summary>
+        protected internal override void OnAdded() => Session.AddRow(new Soneta.Kasa.Zobowiazanie(this));
+    }
 
     public enum RodzajZakupuVAT { Towary, Uslugi, SrodkiTrwale }
 
@@ -126,6 +137,7 @@ namespace Soneta.CRM
         public Kontrahent Kontrahent { get; }
         public RachunekBankowy Rachunek { get; } = new();
         public bool Domyslne { get; set; }
+        public string Numer => Rachunek.Numer.ToString();
     }
 
     public class RachunekBankowy
@@ -185,7 +197,13 @@ namespace Soneta.Kasa
         protected Platnosc() { }
         protected Platnosc(Soneta.Core.DokEwidencji ewidencja) { Ewidencja = ewidencja; }
         public Soneta.Core.DokEwidencji Ewidencja { get; set; }
-        public SposobZaplaty SposobZaplaty { get; set; }
+        SposobZaplaty sposob;
+        /// <summary>Setting the method also sets its cash or bank register.</summary>
+        public SposobZaplaty SposobZaplaty
+        {
+            get => sposob;
+            set { sposob = value; EwidencjaSP = value?.EwidencjaSP; }
+        }
         public EwidencjaSP EwidencjaSP { get; set; }
         public decimal Kwota { get; set; }
         public DateTime Termin { get; set; }
@@ -205,6 +223,9 @@ namespace Soneta.Kasa
 
     public class PrzelewBase : Row
     {
+        public Kontrahent Podmiot { get; set; }
+        public EwidencjaSP EwidencjaSP { get; set; }
+        public decimal Kwota { get; set; }
         public bool Zatwierdzony { get; set; }
         public List<PozycjaPrzelewu> Pozycje { get; } = new();
     }
@@ -230,7 +251,19 @@ namespace Soneta.Kasa
     public class NaliczaniePrzelewowEwidencjaWorker
     {
         public NaliczaniePrzelewowCore.Params Pars { get; set; }
-        public object Nalicz() => new NaliczaniePrzelewowCore();
+
+        /// <summary>Makes one transfer paying the records' payments, or null when there are none.</summary>
+        public object Nalicz()
+        {
+            var platnosci = Pars.DokEwidencji.SelectMany(d => d.Platnosci).ToList();
+            if (platnosci.Count == 0) return null;
+            var przelew = Pars.Session.AddRow(new PrzelewBase
+            {
+                Podmiot = Pars.DokEwidencji[0].Podmiot, EwidencjaSP = platnosci[0].EwidencjaSP, Kwota = platnosci.Sum(p => p.Kwota)
+            });
+            przelew.Pozycje.AddRange(platnosci.Select(p => new PozycjaPrzelewu { DokPrzelew = p }));
+            return przelew;
+        }
     }
 
     public static class KasaModuleExtensions
