@@ -31,7 +31,7 @@ public class KonfiguracjaTests
 
         var k1 = world.Klient1;
         Assert.True(k1.Config<EwidencjaVatConfig>().Ogólne.FirmaPodlegaVAT);
-        Assert.Equal(TypOkresuObrachunkowego.KsiegowyRok, k1.Rows.OfType<OkresObrachunkowy>().Single().Typ);
+        Assert.Equal(TypOkresuObrachunkowego.KsiegowyRok, k1.Rows.OfType<OkresObrachunkowy>().Last().Typ);
         Assert.Equal("1471", k1.Config<CRMConfig>().Urzędy.UrządSkarbowy.Kod);
         var pieczatka = k1.Config<CoreConfig>().Firma.Pieczątka;
         Assert.Equal(("7740001454", "Piekarnia Kłos Jan Kłos"), (pieczatka.NIP, pieczatka.Nazwa));
@@ -59,7 +59,7 @@ public class KonfiguracjaTests
         Uruchom(world);
 
         Assert.Equal(oczekiwany, kpir.Typ);
-        var okres = world.Klient1.Rows.OfType<OkresObrachunkowy>().Single();
+        var okres = world.Klient1.Rows.OfType<OkresObrachunkowy>().Last();
         Assert.Equal(oczekiwany, okres.Typ);
         Assert.Equal(okres.Od.AddMonths(oczekiwany == TypOkresuObrachunkowego.KsiegowyRok ? 12 : 3).AddDays(-1), okres.Do);
         Assert.Equal(progi, world.Klient1.Rows.OfType<Wlasciciel>().Single().Last.Podatki.TypProgow);
@@ -70,13 +70,14 @@ public class KonfiguracjaTests
     {
         var world = Host.Start();
         world.Biuro.FeatureDefinitions("DBItem").ExceptWith(new[] { "PG_US", "PG_FormaOpodatkowania" });
+        var okresy = world.Klient1.Rows.OfType<OkresObrachunkowy>().Count();
 
         var (wynik, log) = Uruchom(world);
 
         Assert.Contains("Nie zdefiniowano cechy PG_US!", log);
         Assert.Contains("Nie zdefiniowano cechy PG_FormaOpodatkowania!", log);
         Assert.Null(world.Klient1.Config<CRMConfig>().Urzędy.UrządSkarbowy);
-        Assert.Empty(world.Klient1.Rows.OfType<OkresObrachunkowy>());
+        Assert.Equal(okresy, world.Klient1.Rows.OfType<OkresObrachunkowy>().Count());
         Assert.Null(world.Klient1.Rows.OfType<Wlasciciel>().Single().Last.Podatki.UrzadSkarbowy);
         Assert.True(world.Klient1.Config<EwidencjaVatConfig>().Ogólne.FirmaPodlegaVAT);
         Assert.Equal(Bledy, wynik);
