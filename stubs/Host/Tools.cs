@@ -35,8 +35,9 @@ namespace Soneta.Tools
     /// <summary>Progress of a long action, written to standard output.</summary>
     public static class TraceInfo
     {
-        public static void WriteProgressPhase(string name) { }
-        public static void WriteProgress(string text) { }
+        static string phase;
+        public static void WriteProgressPhase(string name) => phase = name;
+        public static void WriteProgress(string text) => Console.WriteLine("[" + text + "] " + phase);
         public static void SetProgressBar(int percent) { }
     }
 

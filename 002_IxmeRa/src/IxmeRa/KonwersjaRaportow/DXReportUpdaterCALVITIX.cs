@@ -47,7 +47,7 @@ namespace IxmeRa.KonwersjaRaportow
         public Soneta.Business.Context Context { get; set; }
 
         /// <summary>
-        /// Exports every subordinate (IsSlave) database into param.Path\&lt;database name&gt;. It
+        /// Exports every subordinate (IsSlave) database into the folder database into the folder &lt;database name&gt; in param.Path. Itlt;database namedatabase into the folder &lt;database name&gt; in param.Path. Itgt; under param.Path. It
         /// writes database_name.txt there, which the import later compares to guard against a
         /// renamed folder. The target folder must not already contain those files, or the
         /// extraction throws.
@@ -71,8 +71,8 @@ namespace IxmeRa.KonwersjaRaportow
                                 try
                                 {
                                     NamedStream zippedReports = Export(slaveSession, param);
-                                    ZipFile.ExtractToDirectory(zippedReports.GetStream(), param.Path + "\\" + zippedReports.FileName);
-                                    using (StreamWriter writer = File.CreateText(param.Path + "\\" + zippedReports.FileName + "\\" + "database_name.txt"))
+                                    ZipFile.ExtractToDirectory(zippedReports.GetStream(), Path.Combine(param.Path, zippedReports.FileName));
+                                    using (StreamWriter writer = File.CreateText(Path.Combine(param.Path, zippedReports.FileName, "database_name.txt")))
                                     {
                                         writer.WriteLine(slaveSession.Database.Name);
                                     }
@@ -119,11 +119,11 @@ namespace IxmeRa.KonwersjaRaportow
                                 try
                                 {
                                     string selectedDataArchive = dataArchives.Where(x => Path.GetFileName(x) == sessionSlave.Database.Name).FirstOrDefault();
-                                    using (var reader = File.OpenText(selectedDataArchive + "\\database_name.txt"))
+                                    using (var reader = File.OpenText(Path.Combine(selectedDataArchive, "database_name.txt")))
                                     {
                                         if (reader.ReadLine() == sessionSlave.Database.Name)
                                         {
-                                            string selectedArchive = param.Path + "\\" + Path.GetFileName(selectedDataArchive) + ".zip";
+                                            string selectedArchive = Path.Combine(param.Path, Path.GetFileName(selectedDataArchive) + ".zip");
                                             ZipFile.CreateFromDirectory(selectedDataArchive, selectedArchive);
                                             param.ZipStream = new NamedStream(Path.GetFileName(selectedDataArchive), File.ReadAllBytes(selectedArchive));
                                             File.Delete(selectedArchive);
