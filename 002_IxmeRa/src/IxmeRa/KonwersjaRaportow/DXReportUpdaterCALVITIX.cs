@@ -47,7 +47,7 @@ namespace IxmeRa.KonwersjaRaportow
         public Soneta.Business.Context Context { get; set; }
 
         /// <summary>
-        /// Exports every subordinate (IsSlave) database into the folder database into the folder &lt;database name&gt; in param.Path. Itlt;database namedatabase into the folder &lt;database name&gt; in param.Path. Itgt; under param.Path. It
+        /// Exports every subordinate (IsSlave) database into the folder &lt;database name&gt; under param.Path. It
         /// writes database_name.txt there, which the import later compares to guard against a
         /// renamed folder. The target folder must not already contain those files, or the
         /// extraction throws.
@@ -127,7 +127,7 @@ namespace IxmeRa.KonwersjaRaportow
                                             ZipFile.CreateFromDirectory(selectedDataArchive, selectedArchive);
                                             param.ZipStream = new NamedStream(Path.GetFileName(selectedDataArchive), File.ReadAllBytes(selectedArchive));
                                             File.Delete(selectedArchive);
-                                            Import(sessionSlave, param);                                            
+                                            new Log(CoreTools.Translate("Import REPX do baz slave"), true).WriteLine(sessionSlave.Database.Name + ": " + Import(sessionSlave, param));
                                         }
                                     }                
                                 }
