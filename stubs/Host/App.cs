@@ -23,6 +23,8 @@ namespace Soneta.Business.App
         public string Name { get; }
         public bool IsSlave => Config<BusinessModule.BusinessConfig>().DBItemsManager.MasterDatabaseName.Length > 0;
         public List<Row> Rows { get; } = new();
+        /// <summary>The transactions committed in the database.</summary>
+        public int Commits { get; internal set; }
         readonly ConcurrentDictionary<Type, object> configs = new();
         readonly Dictionary<string, HashSet<string>> features = new();
         internal readonly RoleCollection roles = new();
@@ -122,6 +124,9 @@ namespace Soneta.Business.App
 
         public RowPack<Operator> Pack(int options) => new RowPack<Operator>(Clone());
 
+        /// <summary>The right to objects' data written on the operator's entitle.</summary>
+        public AccessRights ObjectsRight => GetDefaultEntitle().Right;
+
         public override string ToString() => Name;
     }
 
@@ -142,6 +147,33 @@ namespace Soneta.Business.App
         public string ClientLicenceNumber { get; set; }
         public bool IsReadOnlyClientLicenceNumber() => false;
         internal OperatorExtension Clone() => (OperatorExtension)MemberwiseClone();
+    }
+
+    /// <summary>An operator's CRM settings (mailbox, signature), kept as a row of its database.</summary>
+    public class OperatorCrmSettings : Row
+    {
+        public Operator Operator { get; set; }
+        public string Email { get; set; }
+        public string Podpis { get; set; }
+    }
+
+    /// <summary>Copies the CRM settings row of the source operator to the target's database.</summary>
+    class OperatorCrmSettingsHelper : IOperatorCrmSettingsHelper
+    {
+#pragma warning disable CA2255 // the stand-in registers the host's service when it loads
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Register() => Session.Services[typeof(IOperatorCrmSettingsHelper)] = _ => new OperatorCrmSettingsHelper();
+
+        static OperatorCrmSettings Of(Operator o) => o.Database.Rows.OfType<OperatorCrmSettings>().FirstOrDefault(c => c.Operator.Name == o.Name);
+
+        public void Copy(Operator source, Operator target)
+        {
+            var src = Of(source);
+            if (src == null) return;
+            var dst = Of(target) ?? target.Session.AddRow(new OperatorCrmSettings { Operator = target });
+            dst.Email = src.Email;
+            dst.Podpis = src.Podpis;
+        }
     }
 
     /// <summary>A row packed detached, to be unpacked into another session.</summary>
@@ -185,6 +217,8 @@ namespace Soneta.Business.App
         public Entitle Entitle { get; set; }
         public Guid RoleGuid { get; set; }
         public Role Role => Database?.roles[RoleGuid];
+        public string EntitleName => Entitle?.Name;
+        public string RoleName => Role?.Name;
         public override string ToString() => Entitle + " -> " + Role?.Name;
     }
 
@@ -234,7 +268,14 @@ namespace Soneta.Business.App
         public void ForEach<T>(IEnumerable<T> items, Action<T> action)
         {
             if (!Multithreaded) { foreach (var i in items) action(i); return; }
-            Parallel.ForEach(items, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, MaxSessions) }, action);
+            try
+            {
+                Parallel.ForEach(items, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, MaxSessions) }, action);
+            }
+            catch (AggregateException e)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerExceptions[0]).Throw();
+            }
         }
     }
 }

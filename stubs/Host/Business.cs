@@ -147,11 +147,13 @@ namespace Soneta.Business
         public bool ReadOnly { get; }
         public string Name { get; }
 
-        public ITransaction Logout(bool editMode) => new Transaction();
+        public ITransaction Logout(bool editMode) => new Transaction(Database);
 
         class Transaction : ITransaction
         {
-            public void Commit() { }
+            readonly Database db;
+            public Transaction(Database db) { this.db = db; }
+            public void Commit() => db.Commits++;
             public void Dispose() { }
         }
 

@@ -66,6 +66,7 @@ namespace Soneta.Business.Db
 
         /// <summary>The rights of operators to this database, by operator name.</summary>
         public Dictionary<string, AccessRights> OperatorRights { get; } = new();
+        public string Rights => string.Join("; ", OperatorRights.Select(r => r.Key + ":" + r.Value));
 
         public override string ToString() => Name;
     }
