@@ -23,7 +23,7 @@ public class OperatorzyTests
     static Operator Op(Database db, string name) => db.Rows.OfType<Operator>().Single(o => o.Name == name);
 
     static string Links(Database db) =>
-        string.Join("|", db.Rows.OfType<EntitleRole>().Select(er => er.EntitleName + ":" + er.RoleName).Order());
+        string.Join("|", db.Rows.OfType<EntitleRole>().Select(er => er.Entitle.Name + ":" + er.Role?.Name).Order());
 
     [Fact]
     public void CopiesOperatorsRightsAndRolesToBothClients_NothingWithoutOperators()

@@ -218,8 +218,6 @@ namespace Soneta.Business.App
         public Entitle Entitle { get; set; }
         public Guid RoleGuid { get; set; }
         public Role Role => Database?.roles[RoleGuid];
-        public string EntitleName => Entitle?.Name;
-        public string RoleName => Role?.Name;
         public override string ToString() => Entitle + " -> " + Role?.Name;
     }
 
