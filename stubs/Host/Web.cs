@@ -120,7 +120,7 @@ namespace Soneta.Core
     public class EnovaMail
     {
         public const string MimePng = "image/png";
-        readonly MailMessage message = new() { From = new MailAddress("enova@localhost"), BodyTransferEncoding = TransferEncoding.EightBit };
+        readonly MailMessage message = new() { From = new MailAddress("biuro@localhost"), BodyTransferEncoding = TransferEncoding.EightBit };
         AsyncCompletedEventHandler completed;
 
         public EnovaMail(Session session) { Session = session; }
