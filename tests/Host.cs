@@ -29,6 +29,16 @@ static class Host
         return worker;
     }
 
+    /// <summary>What the run writes to the log (standard output).</summary>
+    public static string Log(Action run)
+    {
+        var console = Console.Out;
+        var log = new System.IO.StringWriter();
+        Console.SetOut(log);
+        try { run(); } finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
     /// <summary>Runs a visible action as the host does.</summary>
     public static object Run(DemoWorld world, string caption, Action<object> set = null)
     {

@@ -36,15 +36,6 @@ public class ImportTests : IDisposable
             (prms.Folder, prms.RodzajDanych, prms.MaskaPlikow, prms.SymbolOkresu) = (dir, rodzaj, maska, okres);
         });
 
-    /// <summary>What the run writes to the log.</summary>
-    static string Log(Action run)
-    {
-        var console = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { run(); } finally { Console.SetOut(console); }
-        return log.ToString();
-    }
 
     [Fact]
     public void Csv_AddsRowsWithValuesAndReferences_LogsBadLineAndMissingFolder()
@@ -54,7 +45,7 @@ public class ImportTests : IDisposable
         var old = world.Klient1.Rows.ToList();
         var dir = Folder("Klient1/dok.csv", "NumerDokumentu;DataDokumentu;Podmiot;Wartosc\r\nFZ/1;2026-03-15;DOST;1234,50\r\nFZ/2;2026-03-16;BRAK;5\r\nFZ/3;2026-03-17;Hurtownia Zboże;10\r\n");
 
-        var log = Log(() => Assert.Equal(Bledy, RunCsv(world, dir, RodzajDanychImportuExcel.DokumentyEwidencji)));
+        var log = Host.Log(() => Assert.Equal(Bledy, RunCsv(world, dir, RodzajDanychImportuExcel.DokumentyEwidencji)));
 
         var dok = world.Klient1.Rows.Except(old).OfType<DokEwidencji>().ToList();
         Assert.Equal(new[] { "FZ/1", "FZ/3" }, dok.Select(d => d.NumerDokumentu));
@@ -72,7 +63,7 @@ public class ImportTests : IDisposable
         var dir = Folder("Klient1/a.xml", "<Faktura><Numer>FV/7</Numer></Faktura>", "Klient1/b.xml", "<Faktura>",
             "Klient2/a.xml", "<Faktura><Numer>FV/8</Numer></Faktura>");
 
-        var log = Log(() => Assert.Equal(Bledy, Host.Run(world, Edi, p =>
+        var log = Host.Log(() => Assert.Equal(Bledy, Host.Run(world, Edi, p =>
         {
             var prms = (ImportujZbiorczoXmlEdiWorkerParams)p;
             (prms.DirectoryPath, prms.DefinicjaNagXml) = (dir, world.DefEdi);

@@ -16,11 +16,9 @@ public class KonfiguracjaTests
     /// <summary>Runs the job on the world; gives the returned message and the log.</summary>
     static (object Wynik, string Log) Uruchom(DemoWorld world)
     {
-        var stdout = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { return (Host.Run(world, Akcja), log.ToString()); }
-        finally { Console.SetOut(stdout); }
+        object wynik = null;
+        var log = Host.Log(() => wynik = Host.Run(world, Akcja));
+        return (wynik, log);
     }
 
     [Fact]

@@ -19,11 +19,9 @@ public class KopiujKlientowiTests
     {
         var w = (KopiujKlientowiWorker)Host.Create(world, Caption);
         set?.Invoke(w);
-        var old = Console.Out;
-        var sw = new StringWriter();
-        Console.SetOut(sw);
-        try { return (w.Kopiuj(), sw.ToString().Split('\n').Select(l => l.Replace("[" + Caption + "] ", "").TrimEnd()).ToArray()); }
-        finally { Console.SetOut(old); }
+        object wynik = null;
+        var log = Host.Log(() => wynik = w.Kopiuj());
+        return (wynik, log.Split('\n').Select(l => l.Replace("[" + Caption + "] ", "").TrimEnd()).ToArray());
     }
 
     static T[] Rows<T>(Database db) => db.Rows.OfType<T>().ToArray();

@@ -17,12 +17,10 @@ public class WebTests
     /// <summary>Runs the action and returns its log (standard output).</summary>
     static string Run(DemoWorld world, string caption, out object result)
     {
-        var output = new StringWriter();
-        var old = Console.Out;
-        Console.SetOut(output);
-        try { result = Host.Run(world, caption); }
-        finally { Console.SetOut(old); }
-        return output.ToString();
+        object wynik = null;
+        var log = Host.Log(() => wynik = Host.Run(world, caption));
+        result = wynik;
+        return log;
     }
 
     static void Smtp(DemoWorld world, string server) =>
