@@ -90,6 +90,9 @@ public class RaportyTests
         Assert.Null(Read(world.Klient1, nowy));
         Assert.Equal(new[] { "Archiwum" }, Repx(world.Klient1).GetFolders(Wzorce));
         Assert.Null(Snippet(world.Klient1, "Marza"));
+
+        var nieZip = new DxReportImportCALVITIXParams(Context.Empty) { ZipStream = new NamedStream("Klient1", Encoding.UTF8.GetBytes("<Faktura />")) };
+        Assert.Equal("Nieprawidłowe archiwum ZIP", new DxReportUpdaterCALVITIX().Import(new Login(world.Klient1, "Administrator").CreateSession(false, false), nieZip));
     }
 
     [Fact]

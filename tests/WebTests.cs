@@ -122,5 +122,6 @@ public class WebTests
         log = Run(world, Wyslij, out result);
         Assert.Contains("Mail do [anna.nowak@klos.example] nie został wysłany", log);
         Assert.Contains("SmtpException", log);
+        Assert.Contains("błędy", (string)result);
     }
 }

@@ -141,21 +141,14 @@ namespace Soneta.Core
             return a;
         }
 
-        /// <summary>Sends at once to the SMTP server (host[:port]) of the session's database, then calls the handler.</summary>
+        /// <summary>Sends in the background to the SMTP server (host[:port]) of the session's database; when
+        /// sending ends, calls the handler with the error and the message as user state.</summary>
         public void SendMailAsync()
         {
-            Exception error = null;
-            try
-            {
-                var server = Session.GetBusiness().Config.Mail.SMTPServer.Split(':');
-                using var client = new SmtpClient(server[0], server.Length > 1 ? int.Parse(server[1]) : 25);
-                client.Send(message);
-            }
-            catch (Exception e)
-            {
-                error = e;
-            }
-            completed?.Invoke(this, new AsyncCompletedEventArgs(error, false, message));
+            var server = Session.GetBusiness().Config.Mail.SMTPServer.Split(':');
+            var client = new SmtpClient(server[0], server.Length > 1 ? int.Parse(server[1]) : 25);
+            client.SendCompleted += (sender, e) => { client.Dispose(); completed?.Invoke(this, e); };
+            client.SendAsync(message, message);
         }
     }
 }

@@ -23,8 +23,17 @@ namespace IxmeRa
         public DBItemWrapper(DBItem dbi)
         {
             _databaseHolder = dbi.CreateDatabaseHolder();
-            // The login holder depends on the database holder, so it has to be created after it.
-            _loginHolder = _databaseHolder.Login(dbi.Session.Login);
+            // The login holder depends on the database holder, so it has to be created after it;
+            // if the login fails, the database holder is released.
+            try
+            {
+                _loginHolder = _databaseHolder.Login(dbi.Session.Login);
+            }
+            catch
+            {
+                _databaseHolder.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -70,8 +79,8 @@ namespace IxmeRa
         /// </summary>
         public void Dispose()
         {
-            _databaseHolder.Dispose();
             _loginHolder.Dispose();
+            _databaseHolder.Dispose();
         }
     }
 }

@@ -143,9 +143,9 @@ namespace IxmeRa
         private bool CheckMask(string fileName)
         {
             // Turns a wildcard mask into a regex matched against the whole name, ignoring case:
-            // "*" means any run of characters, "?" one character, and "." a literal dot. For
-            // example, "fv*" matches "FV_2" but not "xfv".
-            Regex mask = new Regex("^" + Prms.MaskaPlikow.Replace(".", "[.]").Replace("*", ".*").Replace("?", ".") + "$", RegexOptions.IgnoreCase);
+            // "*" means any run of characters, "?" one character, and every other character itself.
+            // For example, "fv*" matches "FV_2" but not "xfv".
+            Regex mask = new Regex("^" + Regex.Escape(Prms.MaskaPlikow).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
             return mask.IsMatch(fileName);
         }
     }

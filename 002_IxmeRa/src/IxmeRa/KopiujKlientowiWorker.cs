@@ -51,7 +51,7 @@ namespace IxmeRa
         }
 
         #pragma warning disable ASP0019
-        [ActionAttribute(WORKER_NAME, Mode = ActionMode.ReadOnlySession | ActionMode.Progress)]
+        [ActionAttribute(WORKER_NAME, Mode = ActionMode.SingleSession | ActionMode.Progress)]
         public object Kopiuj()
         {
             Log log = new Log(WORKER_NAME, true);
@@ -72,8 +72,8 @@ namespace IxmeRa
 
             var s1 = Prms.Session;
             var firma = s1.GetCore().Config.Firma;
-            // The outer transaction is committed once per client group, so the changes to Note on
-            // the source documents are saved client by client.
+            // The outer transaction is committed once per client group, and the session is saved
+            // after the last one, so the changes to Note on the source documents are kept.
             using (ITransaction kt = Prms.Session.Logout(true)) {
                 foreach (var grupaKontrahent in grupyPoKontrahencie) {
                     // The counterparty must be linked to a client database in the multi-database
@@ -275,6 +275,7 @@ namespace IxmeRa
                     kt.Commit();
                 }
             }
+            s1.Save();
             log.WriteLine("Koniec: {0:G}", DateTime.Now);
             return "Operacja zakończona, szczegóły w logu";
         }

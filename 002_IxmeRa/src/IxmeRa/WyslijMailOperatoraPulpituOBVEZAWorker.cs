@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Mail;
 using System.Net.Mime;
 using System.Reflection;
+using System.Threading;
 using Soneta.Business;
 using Soneta.Business.App;
 using Soneta.Business.Db;
@@ -181,8 +182,9 @@ namespace IxmeRa
             email.AddTo(mail);
             email.AddBody(body);
             email.AddSubject(UTftext7);
-            // The handler runs when sending ends, after WyslijEmail has returned; a send error is
-            // logged with the recipients taken from UserState.
+            // The handler runs when sending ends; a send error is logged with the recipients taken
+            // from UserState.
+            using var wyslano = new ManualResetEventSlim();
             email.AddSendCompletedHandler(delegate (object sender, AsyncCompletedEventArgs e)
             {
                 // przetwarzanie wyników wysyłania poczty
@@ -195,10 +197,12 @@ namespace IxmeRa
 
                     Error(null, errorMsg);
                 }
+                wyslano.Set();
             });
             // Sending is asynchronous, so an SMTP failure is not caught by the try in Wyslij and
-            // only shows up through the handler.
+            // only shows up through the handler; its end is awaited, so the error is in the result.
             email.SendMailAsync();
+            wyslano.Wait();
         }
 
         /// <summary>

@@ -71,10 +71,14 @@ namespace IxmeRa.KonwersjaRaportow
                                 try
                                 {
                                     NamedStream zippedReports = Export(slaveSession, param);
-                                    ZipFile.ExtractToDirectory(zippedReports.GetStream(), Path.Combine(param.Path, zippedReports.FileName));
-                                    using (StreamWriter writer = File.CreateText(Path.Combine(param.Path, zippedReports.FileName, "database_name.txt")))
+                                    // Nothing selected for export: nothing is written.
+                                    if (zippedReports != null)
                                     {
-                                        writer.WriteLine(slaveSession.Database.Name);
+                                        ZipFile.ExtractToDirectory(zippedReports.GetStream(), Path.Combine(param.Path, zippedReports.FileName));
+                                        using (StreamWriter writer = File.CreateText(Path.Combine(param.Path, zippedReports.FileName, "database_name.txt")))
+                                        {
+                                            writer.WriteLine(slaveSession.Database.Name);
+                                        }
                                     }
                                 }
                                 finally
@@ -162,8 +166,7 @@ namespace IxmeRa.KonwersjaRaportow
 
         NamedStream Export()
         {
-            // Returns null when nothing is selected. EksportujWPNWB does not check for null and
-            // would fail on it.
+            // Returns null when nothing is selected; EksportujWPNWB then writes nothing.
             if (!ExportParams.ExportSnippets && !ExportParams.ExportTemplates)
                 return null;
             var output = new MemoryStream();
@@ -335,7 +338,7 @@ namespace IxmeRa.KonwersjaRaportow
                 {
                     archive = OpenZipArchiveInProperEncoding(input);
                 }                
-                catch (InvalidOperationException)
+                catch (InvalidDataException)
                 {
                     return CoreTools.Translate("Nieprawidłowe archiwum ZIP");
                 }

@@ -66,7 +66,7 @@ namespace IxmeRa.KonwersjaRaportow
                             Name = "nagłówek dokument kip",
                             Guid = new UniqueGuid("00000000-9015-0005-0006-000000000000"),
                             FileName = "NaglowekDokumentKip.repx",
-                            Version = 190500
+                            Version = 19050000
                         },
                         new RepxConfig()
                         {
