@@ -110,7 +110,7 @@ public class DodajOperatoraWorker
         }
     }
 
-    private static readonly object hashAlgorithmLock = new object();
+    private static readonly object sessionLock = new object();
     private static readonly object logLock = new object();
 
     protected void ProcessDbItem(Args args)
@@ -122,7 +122,7 @@ public class DodajOperatoraWorker
 
             // Sessions are opened under the shared lock, so only one thread opens a session at a
             // time.
-            using var s = args.GetSession(hashAlgorithmLock, "DBItem.AddOperator");
+            using var s = args.GetSession(sessionLock, "DBItem.AddOperator");
             // Every chosen operator is handled inside the one session of this database, which is
             // saved once after all of them.
             foreach (var opps in operatorsPack)
@@ -149,7 +149,7 @@ public class DodajOperatoraWorker
     {
         // The existence check runs under the shared lock also used to open sessions, so parallel
         // databases do not evaluate it at the same time.
-        lock (hashAlgorithmLock)
+        lock (sessionLock)
             if (args.StatusWorker.OperatorInDBState != OperatorInDBState.Missing) return;
 
         var session = args.Session;

@@ -121,13 +121,13 @@ namespace IxmeRa
             // not the operator's.
             var culture = webUser.GetCultureInfo();
 
-            string UTftext1 = CoreTools.Translate("Założono konto dostępu w aplikacji", null, culture);
-            string UTftext2 = CoreTools.TranslateIgnore("enova365");
-            string UTftext3 = CoreTools.Translate("Nazwa konta", null, culture);
-            string UTftext4 = CoreTools.Translate("Hasło pierwszego logowania", null, culture);
-            string UTftext5 = CoreTools.Translate("UWAGA", null, culture);
-            string UTftext6 = CoreTools.Translate("Założone hasło wygasa po pierwszym logowaniu. Po zalogowaniu do aplikacji proszę zmienić hasło", null, culture);
-            string UTftext7 = CoreTools.Translate("Potwierdzenie założenia konta użytkownika w aplikacji enova365.", null, culture);
+            string zalozonoKonto = CoreTools.Translate("Założono konto dostępu w aplikacji", null, culture);
+            string nazwaAplikacji = CoreTools.TranslateIgnore("enova365");
+            string nazwaKonta = CoreTools.Translate("Nazwa konta", null, culture);
+            string hasloPierwszegoLogowania = CoreTools.Translate("Hasło pierwszego logowania", null, culture);
+            string uwaga = CoreTools.Translate("UWAGA", null, culture);
+            string hasloWygasa = CoreTools.Translate("Założone hasło wygasa po pierwszym logowaniu. Po zalogowaniu do aplikacji proszę zmienić hasło", null, culture);
+            string temat = CoreTools.Translate("Potwierdzenie założenia konta użytkownika w aplikacji enova365.", null, culture);
 
             var body = "<html>" +
               "<body style='margin:5px;font-size: 9pt;'>"+
@@ -141,11 +141,11 @@ namespace IxmeRa
             // to the trimmed URL.
             if (string.IsNullOrEmpty(_enovaNetUrl))
             {
-                body += "\t<td style='font-family: Tahoma, Arial;vertical-align:middle;text-align:left;padding-left:5px;font-size:11pt;'>" + UTftext1 + " <b><i>" + UTftext2 + "</i></b></td>";
+                body += "\t<td style='font-family: Tahoma, Arial;vertical-align:middle;text-align:left;padding-left:5px;font-size:11pt;'>" + zalozonoKonto + " <b><i>" + nazwaAplikacji + "</i></b></td>";
             }
             else
             {
-                body += "\t<td style='font-family: Tahoma, Arial;vertical-align:middle;text-align:left;padding-left:5px;font-size:11pt;'>" + UTftext1 + " <i><a style='text-decoration:none;font-weight:bold;color:#006600;' href='" + _enovaNetUrl.Trim() + "' target='_blank'>»" + UTftext2 + "</a></i></td>";
+                body += "\t<td style='font-family: Tahoma, Arial;vertical-align:middle;text-align:left;padding-left:5px;font-size:11pt;'>" + zalozonoKonto + " <i><a style='text-decoration:none;font-weight:bold;color:#006600;' href='" + _enovaNetUrl.Trim() + "' target='_blank'>»" + nazwaAplikacji + "</a></i></td>";
             }
 
 
@@ -154,11 +154,11 @@ namespace IxmeRa
               "\t\t<td colspan='2' style='vertical-align:top;text-align:left;padding:5px;padding-top:15px;padding-bottom:15px;'>"+
               "\t\t\t<table cellpadding='0' cellspacing='0' style='color:#006600;font-size: 9pt;' ><tbody>"+
               "\t\t\t<tr>"+
-              "\t\t\t\t<td style='font-family: Tahoma, Arial;width:180px;'>" + UTftext3 + ":</td>"+
+              "\t\t\t\t<td style='font-family: Tahoma, Arial;width:180px;'>" + nazwaKonta + ":</td>"+
               "\t\t\t\t<td style='font-family: Tahoma, Arial;width:250px;font-weight:bold;'>" + webUser.Name + "</td>"+
               "\t\t\t</tr>"+
               "\t\t\t<tr>"+
-              "\t\t\t\t<td style='font-family: Tahoma, Arial;width:180px;'>" + UTftext4 + ":</td>" +
+              "\t\t\t\t<td style='font-family: Tahoma, Arial;width:180px;'>" + hasloPierwszegoLogowania + ":</td>" +
               "\t\t\t\t<td style='font-family: Tahoma, Arial;width:250px;font-weight:bold;'>" + webUser.FirstPassword + "</td>"+
               "\t\t\t</tr>"+
               "\t\t\t</tbody></table>"+
@@ -166,8 +166,8 @@ namespace IxmeRa
               "\t</tr>"+
               "\t<tr>"+
               "\t\t<td colspan='2' style='padding-left:5px;color:#ff0000;font-family: Tahoma, Arial;'>"+
-              "\t\t\t<span style='font-size:9pt;font-weight:bold;'><i>" + UTftext5 + "</i><br /></span>"+
-              "\t\t\t<span style='font-size:7pt;'>" + UTftext6 + ".</span>"+
+              "\t\t\t<span style='font-size:9pt;font-weight:bold;'><i>" + uwaga + "</i><br /></span>"+
+              "\t\t\t<span style='font-size:7pt;'>" + hasloWygasa + ".</span>"+
               "\t\t</td>"+
               "\t</tr>"+
               "\t</tbody></table></body></html>";
@@ -181,7 +181,7 @@ namespace IxmeRa
             body = DodajLogoProgramu(body, email);
             email.AddTo(mail);
             email.AddBody(body);
-            email.AddSubject(UTftext7);
+            email.AddSubject(temat);
             // The handler runs when sending ends; a send error is logged with the recipients taken
             // from UserState.
             using var wyslano = new ManualResetEventSlim();

@@ -6,11 +6,11 @@ using Soneta.Business.Db;
 using Soneta.CRM;
 using Soneta.Web.Business.Workers.CRM;
 
-[assembly: Worker(typeof(IxmeRa.UtworzOperatoraPulpituOBVEZAWorkerWorker), typeof(KontaktyOsoby))]
+[assembly: Worker(typeof(IxmeRa.UtworzOperatoraPulpituOBVEZAWorker), typeof(KontaktyOsoby))]
 
 namespace IxmeRa
 {
-    public class UtworzOperatoraPulpituOBVEZAWorkerWorker : BaseWorker
+    public class UtworzOperatoraPulpituOBVEZAWorker : BaseWorker
     {
         private bool _pg_login;
 
