@@ -50,8 +50,7 @@ namespace IxmeRa
             }
         }
 
-        #pragma warning disable ASP0019
-        [ActionAttribute(WORKER_NAME, Mode = ActionMode.SingleSession | ActionMode.Progress)]
+        [Action(WORKER_NAME, Mode = ActionMode.SingleSession | ActionMode.Progress)]
         public object Kopiuj()
         {
             Log log = new Log(WORKER_NAME, true);
@@ -61,7 +60,7 @@ namespace IxmeRa
             var grupyPoKontrahencie = Dokumenty
                                         .Where(d => d.Zatwierdzony) // Nie kopiujemy niezatwierdzonych
                                         .GroupBy(d => d.Kontrahent)
-                                        .Select(g => (g.Key, g.Select(d => d).ToList()))
+                                        .Select(g => (g.Key, Dokumenty: g.ToList()))
                                         .ToList();
 
             // With nothing approved there is no client database to open, so the action stops
@@ -97,7 +96,6 @@ namespace IxmeRa
                         Dictionary<ZakupEwidencja, DokumentHandlowy> nowyDokZrodlowy = []; // Tu będą parki
                         List<PrzelewBase> przelewy;
                         using (ITransaction kt2 = s2.Logout(true)) {
-                            #pragma warning disable CA2248
                             // Znajdź odpowiednik mojej firmy w bazie klienta
                             var kontrahent = s2.GetCRM().Kontrahenci.WgNIP[firma.Pieczątka.NIP].GetFirst();
                             if (kontrahent == null) {
@@ -109,7 +107,7 @@ namespace IxmeRa
                             }
                             
                             // Przepisujemy dokumenty handlowe z żródłowej bazy
-                            foreach (var dHz in grupaKontrahent.Item2) {
+                            foreach (var dHz in grupaKontrahent.Dokumenty) {
                                 if (dHz.Ewidencja is SprzedazEwidencja ewSprzedaz) {
                                     var ewZakup = s2.AddRow(new ZakupEwidencja());
                                     if (defDokumentu != null) ewZakup.Definicja = defDokumentu; 
@@ -130,7 +128,7 @@ namespace IxmeRa
                                             var elW = s2.AddRow(new ElemEwidencjiVATZakup(ewZakup));
                                             // The VAT rate definition is found in the client
                                             // database by the code of the source rate.
-                                            elW.DefinicjaStawki = s2.GetCore().DefStawekVat.WgKodu[(el.Stawka).ToString()];
+                                            elW.DefinicjaStawki = s2.GetCore().DefStawekVat.WgKodu[el.Stawka.ToString()];
                                             elW.Netto = el.Netto;
                                             elW.Rodzaj = el.Rodzaj;
                                         }
@@ -202,7 +200,6 @@ namespace IxmeRa
                                     dHz.Note += $" W bazie klienta {dbic.DBItem.Client} utworzono dokument zakupu";
                                     nowyDokZrodlowy.Add(ewZakup, dHz);
                                 }
-                                #pragma warning restore CA2248
                             }
                             kt2.Commit();
                         }
@@ -247,7 +244,7 @@ namespace IxmeRa
                         foreach (var dZ in nowyDokZrodlowy.Values) {
                             dZ.Note += $", {DateTime.Now:g}";
                         }
-                        string plform = null!;
+                        string plform;
                         // The message follows Polish plural rules: 1 dokument, 2 to 4 dokumenty, 5
                         // or more dokumentów; zero gets its own text. Note that 22 gives
                         // dokumentów here.
@@ -279,7 +276,6 @@ namespace IxmeRa
             log.WriteLine("Koniec: {0:G}", DateTime.Now);
             return "Operacja zakończona, szczegóły w logu";
         }
-        #pragma warning restore ASP0019
 
         public static bool IsVisibleKopiuj(Context ctx)
         {

@@ -94,18 +94,16 @@ namespace IxmeRa
         private void WyslijEmail(WebUser webUser)
         {
             string mail = "";
-            Soneta.Kadry.Pracownik pracownik;
             // For an employee the address comes from the Last record's contact data; any null
             // along the way leaves mail null.
-            if ((pracownik = webUser.Host as Soneta.Kadry.Pracownik) != null)
+            if (webUser.Host is Soneta.Kadry.Pracownik pracownik)
             {
                 mail = pracownik.Last?.Kontakt?.EMAIL?.Trim();
             }
 
-            KontaktOsoba kontakt;
             // A contact person's address wins over an employee's if the host were both; EMAIL is
             // trimmed without a null check.
-            if ((kontakt = webUser.Host as KontaktOsoba) != null)
+            if (webUser.Host is KontaktOsoba kontakt)
             {
                 mail = kontakt.EMAIL.Trim();
             }

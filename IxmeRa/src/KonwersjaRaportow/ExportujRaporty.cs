@@ -19,7 +19,7 @@ namespace KonwersjaRaportow{
         [Context]
         public DxReportExportCALVITIXParams dxReportExportParams { get; set; }
 
-        [Action("Eksport REPX z baz slave", Priority = 1002, Target = ActionTarget.Menu, Mode = ActionMode.Progress | ActionMode.ReadOnlySession | ActionMode.SingleSession | ActionMode.Session | ActionMode.Progress | ActionMode.Shortcut | ActionMode.Press | ActionMode.OnlineDisabled)]
+        [Action("Eksport REPX z baz slave", Priority = 1002, Target = ActionTarget.Menu, Mode = ActionMode.Progress | ActionMode.ReadOnlySession | ActionMode.SingleSession | ActionMode.Session | ActionMode.Shortcut | ActionMode.Press | ActionMode.OnlineDisabled)]
         public void Eksportuj(){
             var ex = new DxReportUpdaterCALVITIX();
             

@@ -19,7 +19,7 @@ namespace KonwersjaRaportow{
         [Context]
         public DxReportImportCALVITIXParams dxReportImportParams { get; set; }
 
-        [Action("Import REPX do baz slave", Priority = 1002, Target = ActionTarget.Menu, Mode = ActionMode.Progress | ActionMode.ReadOnlySession | ActionMode.SingleSession | ActionMode.Session | ActionMode.Progress | ActionMode.Shortcut | ActionMode.Press | ActionMode.OnlineDisabled)]
+        [Action("Import REPX do baz slave", Priority = 1002, Target = ActionTarget.Menu, Mode = ActionMode.Progress | ActionMode.ReadOnlySession | ActionMode.SingleSession | ActionMode.Session | ActionMode.Shortcut | ActionMode.Press | ActionMode.OnlineDisabled)]
         public void Importuj(){
             var ex = new DxReportUpdaterCALVITIX();
             

@@ -61,7 +61,7 @@ namespace IxmeRa.KonwersjaRaportow
             {
                 foreach (var databaseitem in databases)
                 {
-                    using (LoginHolder h = databaseitem.CreateDatabaseHolder().Login(((Row)databaseitem).Session.Login))
+                    using (LoginHolder h = databaseitem.CreateDatabaseHolder().Login(databaseitem.Session.Login))
                     {
                         Login login = h.GetLogin();
                         if (login.Database.IsSlave)
@@ -110,10 +110,10 @@ namespace IxmeRa.KonwersjaRaportow
             if (Directory.Exists(param.Path))
             {
                 string[] dataArchives = Directory.GetDirectories(param.Path);
-                string[] nameArchives = dataArchives.Select(x => Path.GetFileName(x)).ToArray(); ;
+                string[] nameArchives = dataArchives.Select(x => Path.GetFileName(x)).ToArray();
                 foreach (var databaseItem in databases)
                 {
-                    using (LoginHolder h = databaseItem.CreateDatabaseHolder().Login(((Row)databaseItem).Session.Login))
+                    using (LoginHolder h = databaseItem.CreateDatabaseHolder().Login(databaseItem.Session.Login))
                     {
                         Login login = h.GetLogin();
                         if (login.Database.IsSlave && nameArchives.Contains(login.Database.Name))
@@ -185,7 +185,6 @@ namespace IxmeRa.KonwersjaRaportow
             output.Seek(0, SeekOrigin.Begin);
 
             string filename = Session.Database.Name;
-            var tmp = CoreTools.Translate("raporty");
             return new NamedStream(filename ?? "", () => output);
         }
 
@@ -212,7 +211,7 @@ namespace IxmeRa.KonwersjaRaportow
             {
                 using (var writer = new StreamWriter(zipStream))
                 {
-                    writer.Write(convertedSnippet ?? (snippetCode));
+                    writer.Write(convertedSnippet ?? snippetCode);
                 }
             }
             SnippetsInfo.Exported++;
@@ -348,7 +347,6 @@ namespace IxmeRa.KonwersjaRaportow
                     // committed together, and nothing is committed if any step throws.
                     using (ITransaction trans = Session.Logout(true))
                     {
-                        var entries = archive.Entries;
                         if (ImportParams.ImportSnippets)
                             ImportSnippets(archive);
                         if (ImportParams.ImportTemplates)
