@@ -254,7 +254,7 @@ namespace IxmeRa.KonwersjaRaportow
             if (stream.Length > 128) // we only hope
                 return null;
             var buffer = new byte[128];
-            int readlen = stream.Read(buffer, 0, 128);
+            int readlen = stream.Read(buffer, 0, buffer.Length);
             string str = Encoding.UTF8.GetString(buffer, 0, readlen);
             if (readlen > 0 && str[0] == '!')
                 return str.Substring(1);
